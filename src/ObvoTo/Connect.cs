@@ -80,7 +80,7 @@ namespace ObvoTo
                 var process = new System.Diagnostics.Process();
                 process.EnableRaisingEvents = true;
                 process.StartInfo = new ProcessStartInfo(Path.Combine(p.ToString(), "Phoenix.exe"), @"/com " + SessionGuid + @" " + applicationName.Replace(" ", "_").Replace("\t", "_").Replace("\"", "_"));
-                process.Exited += new EventHandler(p_Exited);
+                process.Exited += new EventHandler(process_Exited);
                 process.Start();
 
                 return true;
@@ -94,7 +94,7 @@ namespace ObvoTo
             }
         }
 
-        private void p_Exited(object sender, EventArgs e)
+        private void process_Exited(object sender, EventArgs e)
         {
             ChannelServices.UnregisterChannel(_IPCServer);
 
